@@ -48,6 +48,7 @@ namespace FObjBase
             if (s1 == null) return;
             if (s1 is FConnLocal)
             {
+                ParsePacketInServer(new Pack_Proto { destid = destid, srcid = srcid, magic = magic, info = info_no, buf = info_data }.ToBytes(), s1);
             }
             else			
 			{
@@ -73,6 +74,7 @@ namespace FObjBase
 
         static string BytesToHexString(byte[] buf)
         {
+            if (buf == null) buf = new byte[0];
             int addr = 0;
             var retstr = new System.Text.StringBuilder();
             var outtimp = new StringBuilder();
@@ -325,9 +327,9 @@ namespace FObjBase
                 TCPCConn new_cc = new TCPCConn(ep);
                 new_cc.ParsePacket = ParsePacketInClient;
                 new_cc.ConnectAction = CConnConnectAction;
+                m_cconns.Add(new_cc, new List<uint>(objids));
                 new_cc.Enable = true;
 
-                m_cconns.Add(new_cc, new List<uint>(objids));
                 return new_cc;
             }
         }
