@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -64,6 +65,19 @@ namespace FObjBase.Tests
             Until(() => sobj.Conns.Count == 2);
             Assert.False(sobj.Conns.Last().IsConnected);
             Assert.False(conn.IsConnected);
+        }
+
+        [Fact]
+        public void ClientRetriesUntilServerListensOnNewEndPoint()
+        {
+            var later = FreeEP();
+            var second = new TestObj(client);
+            var conn2 = client.Connect_to_Another_OBJSys(later, second.ID);
+            Thread.Sleep(200);
+            Assert.False(conn2.IsConnected);
+            server.Start_Conn_Server(later);
+            Until(() => second.Conns.Count == 1 && conn2.IsConnected);
+            client.Disconnect_to_Another_OBJSys(later, second.ID);
         }
 
         [Fact]
