@@ -12,8 +12,8 @@ namespace FObjBase.Tests
             Assert.False(new Pack_BigSize().TryParse(new byte[11]));
             var beyondSize = new Pack_BigSize { size = 10, position = 8, buf = new byte[4] }.ToBytes();
             Assert.False(new Pack_BigSize().TryParse(beyondSize));
-            var cut = new Pack_BigSize { size = 16, position = -4, buf = new byte[4] }.ToBytes();
-            Assert.False(new Pack_BigSize().TryParse(cut));
+            var beforeStart = new Pack_BigSize { size = 16, position = -4, buf = new byte[4] }.ToBytes();
+            Assert.False(new Pack_BigSize().TryParse(beforeStart));
         }
     }
 }
