@@ -12,6 +12,7 @@ namespace FObjBase
     {
         public IPEndPoint RemoteEP;
         bool enable;
+        bool running;
 
         public TCPCConn(IPEndPoint ep)
         {
@@ -29,7 +30,12 @@ namespace FObjBase
                         return;
                     enable = value;
                     if (enable)
-                        new Thread(Loop) { IsBackground = true }.Start();
+                    {
+                        //还在的循环会再连，不另开一个
+                        if (!running)
+                            new Thread(Loop) { IsBackground = true }.Start();
+                        running = true;
+                    }
                     else if (sock != null)
                         sock.Close();
                 }
@@ -43,7 +49,10 @@ namespace FObjBase
                 lock (this)
                 {
                     if (!enable)
+                    {
+                        running = false;
                         return;
+                    }
                     sock = new Socket(RemoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 }
                 try

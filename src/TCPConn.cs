@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 
@@ -62,14 +63,20 @@ namespace FObjBase
             {
                 var stream = new NetworkStream(sock);
                 byte[] len = new byte[4];
+                byte[] block = new byte[16384];
                 while (true)
                 {
                     stream.ReadExactly(len);
-                    byte[] packet = new byte[BitConverter.ToInt32(len, 0)];
-                    stream.ReadExactly(packet);
+                    //按收到的字节增长，不按对方给的长度一次分配
+                    var packet = new MemoryStream();
+                    for (int left = BitConverter.ToInt32(len, 0); left > 0; left -= block.Length)
+                    {
+                        stream.ReadExactly(block, 0, Math.Min(left, block.Length));
+                        packet.Write(block, 0, Math.Min(left, block.Length));
+                    }
                     lock (sync)
                     {
-                        if (!ParsePacket(packet, this))
+                        if (!ParsePacket(packet.ToArray(), this))
                             break;
                     }
                 }

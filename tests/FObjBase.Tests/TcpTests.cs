@@ -77,6 +77,14 @@ namespace FObjBase.Tests
             Assert.False(conn2.IsConnected);
             server.Start_Conn_Server(later);
             Until(() => second.Conns.Count == 1 && conn2.IsConnected);
+
+            //turned off and on within the retry second: one loop connects again, once
+            conn2.Enable = false;
+            conn2.Enable = true;
+            Until(() => second.Conns.Count == 3 && conn2.IsConnected);
+            Thread.Sleep(1500);
+            Assert.Equal(3, second.Conns.Count);
+            Assert.Equal(4, sobj.Conns.Count);
             client.Disconnect_to_Another_OBJSys(later, second.ID);
         }
 
