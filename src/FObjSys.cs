@@ -414,7 +414,7 @@ namespace FObjBase
                     _tran.AsyncState = AsyncState;
                     Transactions.Add(_tran);
                 }
-                CallFunction((IFConn)s1, (UInt32)srcid, (UInt32)destid, (UInt32)magic, (UInt16)funcid, (byte[])param);
+                CallFunction(s1, srcid, destid, magic, funcid, param);
                 return magic;
             }
             PushAny(s1, destid, srcid, magic, FuncInfoProtocol.CallFunction, funcid, param,AsyncDelegate,AsyncState);
@@ -615,9 +615,9 @@ namespace FObjBase
             for (int x = 0; x < Objs.Keys.Count(); x++)
             {
                 List<Sense> sg = Objs.ElementAt(x).Value;
-                sg.RemoveAll(s => s.conn == conn && s.objid == (UInt32)srcid);
+                sg.RemoveAll(s => s.conn == conn && s.objid == srcid);
             }
-            Transactions.RemoveAll(t => t.Conn == conn && t.SrcObjID == (UInt32)srcid);
+            Transactions.RemoveAll(t => t.Conn == conn && t.SrcObjID == srcid);
         }
 
         void GetValue(IFConn from, UInt32 srcid, UInt32 destid, UInt16 memid,out byte [] value)
@@ -644,7 +644,7 @@ namespace FObjBase
             try
             {
                 var _sg = (from obj in Objs
-                           where obj.Key.ID == (UInt32)destid
+                           where obj.Key.ID == destid
                            select obj).First();
                 var _sgt = _sg.Value.Find(s => s.conn == from && s.objid == srcid);
                 if (_sgt == null)
@@ -659,7 +659,7 @@ namespace FObjBase
                 {
                     if (action == SENSE_CONFIG.ADD)
                     {
-                        _sgt.sense_mask |= (UInt32)sense_mask;
+                        _sgt.sense_mask |= sense_mask;
                     }
                     else
                     {
