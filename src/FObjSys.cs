@@ -77,31 +77,31 @@ namespace FObjBase
             if (buf == null) buf = new byte[0];
             int addr = 0;
             var retstr = new System.Text.StringBuilder();
-            var outtimp = new StringBuilder();
-            var rings = new StringBuilder();
+            var hexs = new StringBuilder();
+            var chars = new StringBuilder();
             retstr.Append("        | 00 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F |                ");
             retstr.AppendLine();
             retstr.Append("--------| -- -- -- -- -- -- -- -- -- -- -- -- -- -- -- -- |----------------");
             retstr.AppendLine();
             for (int i = 0; i < buf.Count(); i++)
             {
-                outtimp.Append(String.Format("{0:X2} ", buf[i]));
+                hexs.Append(String.Format("{0:X2} ", buf[i]));
                 var ch = (char)buf[i];
                 if (ch > ' ' && ch < '~')
                 {
-                    rings.Append(ch);
+                    chars.Append(ch);
                 }
                 else
                 {
-                    rings.Append(" ");
+                    chars.Append(" ");
                 }
                 if ((i + 1) % 16 == 0)
                 {
-                    retstr.Append(String.Format("{0:X08}| {1}|{2}", addr * 16, outtimp, rings));
+                    retstr.Append(String.Format("{0:X08}| {1}|{2}", addr * 16, hexs, chars));
                     addr++;
                     retstr.AppendLine();
-                    outtimp.Clear();
-                    rings.Clear();
+                    hexs.Clear();
+                    chars.Clear();
                 }
             }
             int mo = buf.Count() % 16;
@@ -109,14 +109,14 @@ namespace FObjBase
             {
                 for (int i = 0; i < 16 - mo; i++)
                 {
-                    outtimp.Append("   ");
-                    rings.Append(" ");
+                    hexs.Append("   ");
+                    chars.Append(" ");
                 }
-                retstr.Append(String.Format("{0:X08}| {1}|{2}", addr * 16, outtimp, rings));
+                retstr.Append(String.Format("{0:X08}| {1}|{2}", addr * 16, hexs, chars));
                 addr++;
                 retstr.AppendLine();
-                outtimp.Clear();
-                rings.Clear();
+                hexs.Clear();
+                chars.Clear();
             }
             return retstr.ToString();
         }
