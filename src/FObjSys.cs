@@ -240,7 +240,7 @@ namespace FObjBase
 		private void PushAny(IFConn s1, UInt32 destid, UInt32 srcid, UInt32 magic, UInt16 infoid, UInt16 funcid, byte[] retdata,object AsyncDelegate, object AsyncState)
         {
             //处理大包
-            if (retdata != null && retdata.Length > 16384)
+            if (retdata != null && retdata.Length > Transaction.BlockSize)
             {
                 if (Transactions.Any(tran => tran.Magic == magic && tran.Conn == s1))
                 {

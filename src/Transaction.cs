@@ -10,7 +10,7 @@ namespace FObjBase
         /// <summary>
         /// 大包每块最多的字节数
         /// </summary>
-        const int BlockSize = 16384;
+        public const int BlockSize = 16384;
 
         public IFConn Conn;
         public UInt32 SrcObjID;
