@@ -69,10 +69,11 @@ namespace FObjBase
                     stream.ReadExactly(len);
                     //按收到的字节增长，不按对方给的长度一次分配
                     var packet = new MemoryStream();
-                    for (int left = BitConverter.ToInt32(len, 0); left > 0; left -= block.Length)
+                    for (int left = BitConverter.ToInt32(len, 0), n; left > 0; left -= n)
                     {
-                        stream.ReadExactly(block, 0, Math.Min(left, block.Length));
-                        packet.Write(block, 0, Math.Min(left, block.Length));
+                        n = Math.Min(left, block.Length);
+                        stream.ReadExactly(block, 0, n);
+                        packet.Write(block, 0, n);
                     }
                     lock (sync)
                     {
